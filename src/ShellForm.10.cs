@@ -21,7 +21,7 @@ namespace Galrivio
             // A blank provider counts as the default, so it never reaches the key check.
             if (provider == "duck" || provider == "")
             {
-                return await AiChat(settings, new object[]
+                return await CallProvider(settings, new object[]
                 {
                     new Dictionary<string, object>
                     {

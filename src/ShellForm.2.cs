@@ -24,19 +24,6 @@ namespace Galrivio
 {
     internal sealed partial class ShellForm : Form
     {
-        // ---- CDP attach (automation over a real browser's DevTools) --------
-        // Poll until the first tab is listed.
-        private async Task WaitReady(int timeoutMs)
-        {
-            // Checks CdpTarget every 50 ms, so a 1000 ms timeout allows at most 20 checks. It
-            // returns quietly both when a target appears and when the time runs out.
-            int step = 50;
-            for (int waited = 0; waited < timeoutMs; waited += step)
-            {
-                if (await CdpTarget().ConfigureAwait(false) != null) return;
-                await Task.Delay(step).ConfigureAwait(false);
-            }
-        }
         private void StartPollLoop()
         {
             // The flag turns a second call into a no-op, so only one loop reads and deletes the
@@ -85,7 +72,7 @@ namespace Galrivio
                                 Dictionary<string, object> aux = settings != null && settings.ContainsKey("aux") ? settings["aux"] as Dictionary<string, object> : null;
                                 // Aux queries bypass routing and pass settings.aux straight
                                 // through as the provider values; a missing aux block passes null.
-                                await AiChat(aux, q.ContainsKey("messages") ? q["messages"] : null).ConfigureAwait(false);
+                                await CallProvider(aux, q.ContainsKey("messages") ? q["messages"] : null).ConfigureAwait(false);
                             }
                             else
                             {
@@ -136,7 +123,7 @@ namespace Galrivio
                                     }
                                     else
                                     {
-                                        Dictionary<string, object> res = await AiChat(vals, q.ContainsKey("messages") ? q["messages"] : null).ConfigureAwait(false);
+                                        Dictionary<string, object> res = await CallProvider(vals, q.ContainsKey("messages") ? q["messages"] : null).ConfigureAwait(false);
                                         LogMsg("ai answer sent ok=" + (res != null && res.ContainsKey("ok") && Convert.ToBoolean(res["ok"])));
                                     }
                                 }
@@ -207,11 +194,11 @@ namespace Galrivio
             LogMsg("PostSiteEvent gave up (no receiver after 12s) type=" + (msg.ContainsKey("type") ? Convert.ToString(msg["type"]) : ""));
         }
 
-        // AskSite(msg): evaluate the renderer's asker DIRECTLY and collect the answer -
+        // AskSiteInView(msg): used by AskSite while no browser is connected. Evaluates the renderer's asker DIRECTLY and collects the answer -
         // no enqueue→poll→ack round trip, no cross-agent emitter. This is the reliable
         // answer path (mirrors settings: PostMessage delivers to the renderer it's called
         // on). Retries while the renderer is still (re)loading.
-        private async Task<Dictionary<string, object>> AskSite(Dictionary<string, object> msg, int timeoutMs)
+        private async Task<Dictionary<string, object>> AskSiteInView(Dictionary<string, object> msg, int timeoutMs)
         {
             int step = 80;
             // This error stays the result unless some pass parses an answer, so it is what a
@@ -259,6 +246,30 @@ namespace Galrivio
             return res;
         }
 
+        /// <summary>Image format CdpScreenshot asks for; vision requests send it as PNG.</summary>
+        private string gScreenshotFormat = "png";
+
+        /// <summary>A DevTools command whose parameters are given as JSON text.</summary>
+        private Dictionary<string, object> Cmd(string method, string paramsJson)
+        {
+            return new Dictionary<string, object> { { "method", method }, { "params", json.Deserialize<Dictionary<string, object>>(paramsJson) } };
+        }
+
+        private Task<Dictionary<string, object>> CdpSend(object cmd, int timeoutMs)
+        {
+            Dictionary<string, object> c = (Dictionary<string, object>)cmd;
+            return CdpSend((string)c["method"], c["params"] as Dictionary<string, object>, timeoutMs);
+        }
+
+        // DdgAskSite(messages, url): the default route of a state-file query. The chat site
+        // answers the messages, and the answer goes to the renderer as GP_RESULT for that url.
+        private async Task<Dictionary<string, object>> DdgAskSite(object messages, string url)
+        {
+            Dictionary<string, object> res = await DdgChat(SettingsSnapshot(), messages).ConfigureAwait(false);
+            await PostSiteEvent(new Dictionary<string, object> { { "type", "GP_RESULT" }, { "url", url }, { "result", res } }).ConfigureAwait(false);
+            return res;
+        }
+
         // CdpScreenshot: capture through the persistent CDP connection. Uses the
         // connection's own message loop, so no DevTools window can steal the capture.
         private async Task<byte[]> CdpScreenshot()
@@ -293,29 +304,6 @@ namespace Galrivio
             Dictionary<string, object> settings = state != null && state.ContainsKey("settings") ? state["settings"] as Dictionary<string, object> : null;
             if (settings == null) return;
             PostSiteEvent(new Dictionary<string, object> { { "type", "GP_SETTINGS" }, { "settings", settings } });
-        }
-        /// <summary>
-        /// As an event handler this is async void, so exceptions must not escape. Malformed JSON is
-        /// dropped, and errors from Dispatch become an Error result.
-        /// </summary>
-        private async void OnWebMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e)
-        {
-            Dictionary<string, object> msg;
-            try { msg = json.Deserialize<Dictionary<string, object>>(e.WebMessageAsJson); }
-            catch { return; }
-            if (msg == null) return;
-
-            object idValue;
-            // Only messages that carry a non-null id get a reply, with that id echoed back;
-            // messages without one still run Dispatch.
-            bool wasReply = msg.TryGetValue("id", out idValue) && idValue != null;
-            int id = wasReply ? Convert.ToInt32(idValue) : 0;
-            Dictionary<string, object> result;
-            // ConfigureAwait(true) brings the continuation back to the UI thread, which owns
-            // webView when Reply uses it.
-            try { result = await Dispatch(msg).ConfigureAwait(true); }
-            catch (Exception ex) { result = Error(ex.Message); }
-            if (wasReply) Reply(id, result);
         }
 
         private void Reply(int id, Dictionary<string, object> res)

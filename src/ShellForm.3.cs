@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Net.Http;
 using System.Net.WebSockets;
@@ -21,6 +22,8 @@ namespace Galrivio
             // ends the run.
             try
             {
+                if (autoRun && !autoDone) await RunQueue(ReadState());
+                if (shotAskTest && !shotAskDone) { await Task.Delay(900); await ScreenshotAsk(); }
                 // Resolving the full path first means a bare file name still yields a folder to
                 // create, because GetDirectoryName of a bare name is empty.
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(this.shotPath)));
@@ -41,6 +44,19 @@ namespace Galrivio
                             await webView.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, fs);
                             await fs.FlushAsync();
                         }
+                    }
+                }
+                else if (webView.CoreWebView2 == null)
+                {
+                    // Without a web view core, whatever is visible at the window's screen
+                    // rectangle is copied, so the window has to be on top to appear.
+                    await Task.Delay(400);
+                    Rectangle b = this.Bounds;
+                    using (Bitmap bmp = new Bitmap(b.Width, b.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+                    using (Graphics g = Graphics.FromImage(bmp))
+                    {
+                        g.CopyFromScreen(b.Left, b.Top, 0, 0, b.Size, CopyPixelOperation.SourceCopy);
+                        bmp.Save(shotPath, System.Drawing.Imaging.ImageFormat.Png);
                     }
                 }
                 else
@@ -100,29 +116,6 @@ namespace Galrivio
                 this.Close();
         }
 
-        /// <summary>
-        /// Only a success status from /json/version within the 2 second timeout counts as
-        /// reachable; a refused connection or timeout throws and yields false.
-        /// </summary>
-        private async Task<bool> ProbeCdp()
-        {
-            try
-            {
-                using (HttpClient client = new HttpClient())
-                {
-                    client.Timeout = TimeSpan.FromSeconds(2.0);
-                    using (HttpResponseMessage response = await client.GetAsync("http://127.0.0.1:" + CdpPort + "/json/version"))
-                    {
-                        return response.IsSuccessStatusCode;
-                    }
-                }
-            }
-            catch
-            {
-                return false;
-            }
-        }
-
         private async Task<bool> EnsureChrome()
         {
             // An endpoint that already answers is reused, so no second browser is launched.
@@ -169,26 +162,5 @@ namespace Galrivio
             return false;
         }
 
-        private async Task<Dictionary<string, object>> CdpHttpGetJson(string path)
-        {
-            using (HttpResponseMessage response = await http.GetAsync("http://127.0.0.1:" + CdpPort + path))
-            {
-                string text = await response.Content.ReadAsStringAsync();
-                // The body is parsed whatever the status code, with JSON objects becoming nested
-                // dictionaries.
-                return json.Deserialize<Dictionary<string, object>>(text);
-            }
-        }
-
-        private async Task<List<object>> CdpListTargets()
-        {
-            using (HttpResponseMessage response = await http.GetAsync("http://127.0.0.1:" + CdpPort + "/json/list"))
-            {
-                string text = await response.Content.ReadAsStringAsync();
-                // /json/list returns a JSON array, so each item comes back as a dictionary inside
-                // the list.
-                return json.Deserialize<List<object>>(text);
-            }
-        }
     }
 }

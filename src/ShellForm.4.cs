@@ -63,6 +63,7 @@ namespace Galrivio {
       // Aborting the old socket makes any receive pending on it fail, which ends its loop.
       try { if (cdpWs != null) cdpWs.Abort(); } catch { }
       cdpWs = new ClientWebSocket();
+      try { cdpWs.Options.KeepAliveInterval = TimeSpan.FromSeconds(15); } catch { }
       try {
         await cdpWs.ConnectAsync(new Uri(webSocketUrl), CancellationToken.None);
       } catch (Exception ex) {
@@ -110,8 +111,9 @@ namespace Galrivio {
             int messageId = Convert.ToInt32(message["id"], CultureInfo.InvariantCulture);
             TaskCompletionSource<Dictionary<string, object>> pendingResult;
             // A reply whose id has no entry, for example after a timeout, is ignored.
-            if (cdpPending.TryGetValue(messageId, out pendingResult)) {
-              cdpPending.Remove(messageId);
+            bool pending;
+            lock (cdpPending) { pending = cdpPending.TryGetValue(messageId, out pendingResult); cdpPending.Remove(messageId); }
+            if (pending) {
               Dictionary<string, object> response = message.ContainsKey("result") ? message["result"] as Dictionary<string, object> : null;
               // An error reply becomes {"error": message}. A reply with neither result nor error
               // completes as an empty dictionary.
@@ -126,16 +128,16 @@ namespace Galrivio {
       } catch { }
     }
 
-    async Task<Dictionary<string, object>> CdpSend(string method, Dictionary<string, object> parameters) {
+    async Task<Dictionary<string, object>> CdpSend(string method, Dictionary<string, object> parameters, int timeoutMs = 120000) {
       if (!CdpConnected()) {
         Dictionary<string, object> errorResult = new Dictionary<string, object>();
         errorResult.Add("error", "cdp not connected");
         return errorResult;
       }
       // The entry is registered before sending, so even a very fast reply finds it.
-      int commandId = ++cdpSeq;
+      int commandId = Interlocked.Increment(ref cdpSeq);
       TaskCompletionSource<Dictionary<string, object>> responseSource = new TaskCompletionSource<Dictionary<string, object>>();
-      cdpPending[commandId] = responseSource;
+      lock (cdpPending) cdpPending[commandId] = responseSource;
       Dictionary<string, object> message = new Dictionary<string, object>();
       message.Add("id", commandId);
       message.Add("method", method);
@@ -148,12 +150,12 @@ namespace Galrivio {
           cdpWs.SendAsync(new ArraySegment<byte>(payload), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
         }
       } catch (Exception ex) {
-        cdpPending.Remove(commandId);
+        lock (cdpPending) cdpPending.Remove(commandId);
         return new Dictionary<string, object> { { "error", ex.Message } };
       }
-      // The command waits up to 120000 ms, which is two minutes.
-      Task completedTask = await Task.WhenAny(responseSource.Task, Task.Delay(120000));
-      cdpPending.Remove(commandId);
+      // The command waits up to timeoutMs, two minutes unless the caller gives less.
+      Task completedTask = await Task.WhenAny(responseSource.Task, Task.Delay(timeoutMs));
+      lock (cdpPending) cdpPending.Remove(commandId);
       if (completedTask != responseSource.Task) {
         Dictionary<string, object> timeoutResult = new Dictionary<string, object>();
         timeoutResult.Add("error", "cdp timeout: " + method);

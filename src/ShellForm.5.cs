@@ -11,6 +11,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Net.Http;
 using System.Net.WebSockets;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
@@ -53,6 +54,7 @@ internal sealed partial class ShellForm : Form {
    cdpUrl = await CdpEvalString("location.href");
    cdpTitle = await CdpEvalString("document.title || ''");
    StartPollLoop();
+   ThreadPool.QueueUserWorkItem(delegate { CdpPollLoop(); });
    await Task.Delay(1100);
    Dictionary<string, object> askArgs = new Dictionary<string, object>();
    askArgs.Add("type", (object)"GP_OPEN");
@@ -79,7 +81,7 @@ internal sealed partial class ShellForm : Form {
   public Dictionary<string, object> capturedMsg;
   public ShellForm form;
   public async Task HandleAsync() {
-   Dictionary<string, object> reply = await form.Dispatch(capturedMsg);
+   Dictionary<string, object> reply = await form.HandleAsync(capturedMsg);
    // When the reply has no "ok" entry, "?" is logged.
    form.LogMsg("SiteMsg -> ok=" + (reply != null && reply.ContainsKey("ok") ? Convert.ToString(reply["ok"]) : "?") + " err=" + (reply != null ? Str(reply, "error", "") : ""));
    Dictionary<string, object> payload = new Dictionary<string, object>();

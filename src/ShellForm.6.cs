@@ -50,7 +50,7 @@ namespace Galrivio {
                 id = Convert.ToInt32(env["id"], CultureInfo.InvariantCulture);
                 var msg = env.ContainsKey("msg") ? (env["msg"] as Dictionary<string, object>) : null;
                 // A missing or non-object msg reaches Dispatch as null.
-                Dictionary<string, object> res = await Dispatch(msg);
+                Dictionary<string, object> res = await HandleAsync(msg);
                 Reply(id, res);
             } catch (Exception ex) {
                 if (id != 0) {
@@ -110,7 +110,7 @@ namespace Galrivio {
                                 var capturedMsg = msg;
                                 System.Threading.Tasks.Task.Run(async () => {
                                     Dictionary<string, object> cres;
-                                    try { cres = await Dispatch(capturedMsg); }
+                                    try { cres = await HandleAsync(capturedMsg); }
                                     catch (Exception ex) { cres = Error(ex.Message); }
                                     // The reply goes back as {"id", "res"}; failures while sending
                                     // it are swallowed, since no caller is waiting.
@@ -121,7 +121,7 @@ namespace Galrivio {
                             }
                             // Other requests are awaited inline, so the next entry waits until
                             // this one is dispatched and answered.
-                            Dictionary<string, object> res = await Dispatch(msg);
+                            Dictionary<string, object> res = await HandleAsync(msg);
                             LogMsg("SiteMsg -> ok=" + (res != null && res.ContainsKey("ok") ? Convert.ToString(res["ok"]) : "?")
                                 + " err=" + (res != null ? Str(res, "error", "") : ""));
                             await CdpEvalValue(HostMsgExpr(new Dictionary<string, object>{{"id", id},{"res", res}}));
@@ -135,7 +135,7 @@ namespace Galrivio {
 
         // Round-trip the connected panel over CDP and wait for its reply or the timeout.
         private async Task<Dictionary<string, object>> AskSite(Dictionary<string, object> msg, int timeoutMs) {
-            if (!CdpConnected()) return Error("browser not connected");
+            if (!CdpConnected()) return await AskSiteInView(msg, timeoutMs);
             // For example, with siteSeq at 7 this ask uses id 8, and the page must reply with
             // replyTo 8.
             int askId = ++siteSeq;

@@ -240,12 +240,12 @@ namespace Galrivio
                         defaultState.Add("version", 2);
                         loadedState = defaultState;
                     }
-                    // A queue stored as anything other than List<object> is replaced by an empty
+                    // A queue stored as anything other than a JSON array is replaced by an empty
                     // list, and that list is what gets written back.
-                    List<object> queue = loadedState.ContainsKey("queue") ? loadedState["queue"] as List<object> : null;
+                    System.Collections.ArrayList queue = loadedState.ContainsKey("queue") ? loadedState["queue"] as System.Collections.ArrayList : null;
                     if (queue == null)
                     {
-                        queue = new List<object>();
+                        queue = new System.Collections.ArrayList();
                         loadedState["queue"] = queue;
                     }
                     string siteHost = "";
@@ -281,9 +281,9 @@ namespace Galrivio
                 }
                 case "RUN_QUEUE":
                 {
-                    // RunQueueAsync is not awaited. Ok is replied immediately, and the run's
+                    // RunQueue is not awaited. Ok is replied immediately, and the run's
                     // outcome is not part of this reply.
-                    RunQueueAsync();
+                    RunQueue(ReadState());
                     return Ok();
                 }
                 case "PAUSE_QUEUE":
@@ -344,12 +344,12 @@ namespace Galrivio
                     }
                     // Messages go to AiChat as the raw deserialized object, and may be null.
                     object messages2 = msg.ContainsKey("messages") ? msg["messages"] : null;
-                    return await AiChat(settings2, messages2);
+                    return await CallProvider(settings2, messages2);
                 }
                 case "SCREENSHOT_ASK":
                     return await ScreenshotAsk();
                 case "AI_TEST":
-                    return await TestEngine();
+                    return await PingChat();
                 default:
                     return Error("unknown message " + type);
             }

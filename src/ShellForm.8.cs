@@ -213,7 +213,7 @@ namespace Galrivio
                             if (snippet.Length > 240) snippet = snippet.Substring(0, 240);
                             return Error("HTTP " + (int)resp.StatusCode + ": " + snippet);
                         }
-                        var data = json.Deserialize<Dictionary<string, object>>(text);
+                        var data = json.DeserializeObject(text) as Dictionary<string, object>;
                         string answer = ExtractAnswer(data);
                         // A reply that parses but yields blank text from ExtractAnswer is treated
                         // as an error.

@@ -40,7 +40,7 @@ namespace Galrivio
             var t0 = Stopwatch.StartNew();
             try
             {
-                bool duckUp = await DuckReady();
+                bool duckUp = await WaitUntilReady();
                 bool ready = duckUp;
                 LogMsg("DuckReady=" + ready + " after " + t0.ElapsedMilliseconds + "ms");
                 if (!ready) return Error("Duck.ai did not load in the helper pane");
@@ -71,7 +71,7 @@ namespace Galrivio
                     + "return JSON.stringify({ok:true,text:text});})("
                     + json.Serialize(prompt) + ")";
                 LogMsg("DdgChat eval start");
-                Dictionary<string, object> parsed = await EvalJsonAsync(duckCore, ddgScript);
+                Dictionary<string, object> parsed = await EvalJson(duckCore, ddgScript);
                 LogMsg("DdgChat eval done " + t0.ElapsedMilliseconds + "ms parsed=" + (parsed != null));
                 if (parsed == null) return Error("Duck.ai reply was unreadable");
                 bool ok = parsed.ContainsKey("ok") && Convert.ToBoolean(parsed["ok"], CultureInfo.InvariantCulture);
@@ -181,7 +181,7 @@ namespace Galrivio
 
         // Work through the queue one site at a time: open each site, run the site flow on it and record the questions it
         // returns. Only one run at a time; pausable between sites.
-        private async void RunQueue(Dictionary<string, object> state)
+        private async Task RunQueue(Dictionary<string, object> state)
         {
             if (queueRunning) return;
             queueRunning = true;
@@ -190,7 +190,7 @@ namespace Galrivio
             {
                 var data = ReadState();
                 if (data == null) return;
-                var rawQueue = data.ContainsKey("queue") ? data["queue"] as List<object> : null;
+                var rawQueue = data.ContainsKey("queue") ? data["queue"] as System.Collections.ArrayList : null;
                 if (rawQueue == null || rawQueue.Count == 0) return;
                 var queue = rawQueue.OfType<Dictionary<string, object>>()
                     .Where(q => !string.Equals(Str(q, "status", ""), "done", StringComparison.OrdinalIgnoreCase)).ToList();

@@ -325,6 +325,19 @@ namespace Galrivio
             catch { return ""; }
         }
 
+        /// <summary>A JSON value as text; null gives "".</summary>
+        private static string KeyStr(object value)
+        {
+            return Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
+        }
+
+        /// <summary>Failed responses in the offscreen chat view are written to host.log.</summary>
+        private void OnDuckWebResource(object sender, CoreWebView2WebResourceResponseReceivedEventArgs e)
+        {
+            if (e.Response != null && e.Response.StatusCode >= 400)
+                LogMsg("duck resource " + e.Response.StatusCode + " " + e.Request.Uri);
+        }
+
         /// <summary>
         /// Async void load handler, so every failure is caught here and shown on loadLabel. The
         /// main view is initialised first, then the offscreen one. After that it either opens the
@@ -362,9 +375,11 @@ namespace Galrivio
                         case "pause": queuePaused = true; break;
                         case "resume": queuePaused = false; break;
                         case "stop": queueRunning = false; queuePaused = false; break;
-                        case "start": if (!queueRunning) QueueRunLoop(); break;
+                        case "start": if (!queueRunning) RunQueue(ReadState()); break;
                     }
                 };
+                webView.CoreWebView2.WebMessageReceived += OnWebMessage;
+                webView.CoreWebView2.AddScriptToExecuteOnDocumentCreated(DesktopCss);
                 await duck.EnsureCoreWebView2Async();
                 duckCore = duck.CoreWebView2;
                 duckCore.Settings.AreDevToolsEnabled = devtools;
@@ -384,7 +399,11 @@ namespace Galrivio
                 // a notice for 700 ms and falls back to the local app.
                 if (!string.IsNullOrEmpty(openUrl))
                 {
-                    if (await OpenSiteInChrome(openUrl)) return;
+                    if (await OpenSiteInChrome(openUrl))
+                    {
+                        if (autoRun) AutoRun(); else if (shotAskTest) ShotAsk();
+                        return;
+                    }
                     loadLabel.Text = "Chrome didn't open — opening the local app shell…";
                     await Task.Delay(700);
                 }
@@ -435,31 +454,11 @@ namespace Galrivio
                 };
                 t.Start();
             }
-        }
-
-        /// <summary>
-        /// Optionally runs a queue pass and the test prompt first, then waits 400 ms and saves a
-        /// PNG of the window's screen rectangle. CopyFromScreen copies whatever is visible at those
-        /// screen coordinates, so the window has to be on top to appear. Any error is swallowed, so
-        /// the caller's Close still runs.
-        /// </summary>
-        private async Task CaptureShot()
-        {
-            try
+            else if (string.IsNullOrEmpty(shotPath) && !captured && (autoRun || shotAskTest))
             {
-                if (autoRun && !autoDone) await QueueRunOnce();
-                if (shotAskTest && !shotAskDone) { await Task.Delay(900); await ShotAskPrompt(); }
-                await Task.Delay(400);
-                Directory.CreateDirectory(Path.GetDirectoryName(shotPath));
-                Rectangle b = this.Bounds;
-                using (Bitmap bmp = new Bitmap(b.Width, b.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
-                using (Graphics g = Graphics.FromImage(bmp))
-                {
-                    g.CopyFromScreen(b.Left, b.Top, 0, 0, b.Size, CopyPixelOperation.SourceCopy);
-                    bmp.Save(shotPath, System.Drawing.Imaging.ImageFormat.Png);
-                }
+                captured = true;
+                if (autoRun) AutoRunAndCapture(); else ShotAskAndCapture();
             }
-            catch { }
         }
 
         /// <summary>
@@ -483,7 +482,7 @@ namespace Galrivio
         /// </summary>
         private async void AutoRunAndCapture()
         {
-            try { await QueueRunOnce(); } catch { }
+            try { await RunQueue(ReadState()); } catch { }
             if (shotAskTest) { await Task.Delay(900); ShotAskAndCapture(); }
             await Task.Delay(2600);
             Close();
@@ -495,7 +494,7 @@ namespace Galrivio
         /// </summary>
         private async void ShotAskAndCapture()
         {
-            try { await ShotAskPrompt(); } catch { }
+            try { await ScreenshotAsk(); } catch { }
             await Task.Delay(3200);
             Close();
         }
@@ -789,234 +788,5 @@ namespace Galrivio
             return new List<object>();
         }
 
-        /// <summary>
-        /// Prefers a page target whose URL contains duckduckgo.com and that has a WebSocket URL.
-        /// Failing that, it takes the first target of any type if that target has one. Otherwise it
-        /// opens a new tab through /json/new, sent as PUT, and returns the parsed reply, or null on
-        /// error.
-        /// </summary>
-        private async Task<Dictionary<string, object>> FindOrCreateTarget(string url)
-        {
-            List<object> targets = await CdpListTargets();
-            foreach (object o in targets)
-            {
-                Dictionary<string, object> t = o as Dictionary<string, object>;
-                if (t == null) continue;
-                if (!string.Equals(KeyStr(t, "type"), "page", StringComparison.OrdinalIgnoreCase)) continue;
-                string u = KeyStr(t, "url");
-                if (u.ToLowerInvariant().Contains("duckduckgo.com"))
-                {
-                    string ws = KeyStr(t, "webSocketDebuggerUrl");
-                    if (!string.IsNullOrEmpty(ws)) return t;
-                }
-            }
-            if (targets.Count > 0)
-            {
-                Dictionary<string, object> first = targets[0] as Dictionary<string, object>;
-                if (first != null && !string.IsNullOrEmpty(KeyStr(first, "webSocketDebuggerUrl")))
-                    return first;
-            }
-            // open a new tab on the discovery endpoint (PUT /json/new)
-            try
-            {
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(
-                    "http://127.0.0.1:" + CdpPort + "/json/new?" +
-                    Uri.EscapeDataString("https://duckduckgo.com/?q=DuckDuckGo+AI+chat"));
-                req.Method = "PUT"; req.Timeout = 3000; req.Proxy = null;
-                using (HttpWebResponse resp = (HttpWebResponse)await req.GetResponseAsync())
-                using (Stream rs = resp.GetResponseStream())
-                using (StreamReader sr = new StreamReader(rs, Encoding.UTF8))
-                {
-                    string txt = sr.ReadToEnd();
-                    object o = new JavaScriptSerializer().DeserializeObject(txt);
-                    return o as Dictionary<string, object>;
-                }
-            }
-            catch { return null; }
-        }
-
-        /// <summary>
-        /// An already-open socket whose recorded URL contains duckduckgo.com is reused, and only
-        /// the target id is updated. Otherwise the old socket is disposed and a new one connects
-        /// with a 15 s keep-alive. The receive loop starts before Page.enable is sent because
-        /// CdpSend waits for a reply that only the loop delivers. ConnectAsync failures propagate
-        /// to the caller.
-        /// </summary>
-        private async Task<bool> CdpConnect(Dictionary<string, object> target)
-        {
-            if (target == null) return false;
-            string ws;
-            try { ws = KeyStr(target, "webSocketDebuggerUrl"); }
-            catch { return false; }
-            if (string.IsNullOrEmpty(ws)) return false;
-            if (CdpConnected() && cdpUrl.Contains("duckduckgo.com"))
-            {
-                cdpTargetId = KeyStr(target, "id");
-                return true;
-            }
-            try { if (cdpWs != null) cdpWs.Dispose(); } catch { }
-            cdpWs = new ClientWebSocket();
-            try { cdpWs.Options.KeepAliveInterval = TimeSpan.FromSeconds(15); } catch { }
-            await cdpWs.ConnectAsync(new Uri(ws), CancellationToken.None);
-            cdpTargetId = KeyStr(target, "id");
-            cdpUrl = KeyStr(target, "url");
-            cdpTitle = KeyStr(target, "title");
-            Task.Run(async () => { try { await CdpReceiveLoop(); } catch { } });
-            await CdpSend("Page.enable", null);
-            return true;
-        }
-
-        private async Task CdpReceiveLoop()
-        {
-            // Frames go into a 64 KB buffer and are collected in the builder until EndOfMessage,
-            // so a message split over several frames is parsed once, whole.
-            byte[] buf = new byte[65536];
-            StringBuilder sb = new StringBuilder();
-            while (cdpWs != null && (cdpWs.State == WebSocketState.Open || cdpWs.State == WebSocketState.CloseSent))
-            {
-                WebSocketReceiveResult res;
-                try { res = await cdpWs.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None); }
-                catch { break; }
-                if (res.MessageType == WebSocketMessageType.Close) break;
-                sb.Append(Encoding.UTF8.GetString(buf, 0, res.Count));
-                if (!res.EndOfMessage) continue;
-                string msg = sb.ToString();
-                sb.Clear();
-                Dictionary<string, object> obj;
-                try { obj = json.Deserialize<Dictionary<string, object>>(msg); }
-                catch { continue; }
-                if (obj == null) continue;
-                // Messages with an id are replies. A DevTools error becomes {"__error": text}, and
-                // otherwise the "result" object is passed on, or an empty dictionary when it's
-                // absent. Ids with no pending entry, such as replies after a timeout, are dropped.
-                if (obj.ContainsKey("id"))
-                {
-                    int id = Convert.ToInt32(obj["id"], CultureInfo.InvariantCulture);
-                    TaskCompletionSource<Dictionary<string, object>> tcs;
-                    lock (cdpPending)
-                    {
-                        if (cdpPending.TryGetValue(id, out tcs)) cdpPending.Remove(id);
-                        else tcs = null;
-                    }
-                    if (tcs != null)
-                    {
-                        Dictionary<string, object> inner;
-                        if (obj.TryGetValue("error", out var err))
-                        {
-                            string et = err != null ? err.ToString() : "";
-                            inner = new Dictionary<string, object> { { "__error", et } };
-                            tcs.TrySetResult(inner);
-                        }
-                        else
-                        {
-                            obj.TryGetValue("result", out var r);
-                            inner = r as Dictionary<string, object> ?? new Dictionary<string, object>();
-                            tcs.TrySetResult(inner);
-                        }
-                    }
-                }
-                else if (obj.ContainsKey("method"))
-                {
-                    string m = KeyStr(obj, "method");
-                    // Of the events, only page load is acted on, by releasing whoever is waiting
-                    // on cdpLoadWaiter.
-                    if (m == "Page.loadEventFired")
-                    {
-                        try { cdpLoadWaiter?.TrySetResult(true); } catch { }
-                    }
-                }
-            }
-        }
-
-        /// <summary>
-        /// Returns {"__error": ...} when the socket is closed or the send fails, null after 30 s
-        /// without a reply, and otherwise the reply built by the receive loop. The id is registered
-        /// before sending so that a fast reply finds its entry.
-        /// </summary>
-        private async Task<Dictionary<string, object>> CdpSend(string method, Dictionary<string, object> parameters)
-        {
-            if (cdpWs == null || cdpWs.State != WebSocketState.Open)
-                return new Dictionary<string, object> { { "__error", "cdp-socket-closed" } };
-            int id = Interlocked.Increment(ref cdpSeq);
-            TaskCompletionSource<Dictionary<string, object>> tcs =
-                new TaskCompletionSource<Dictionary<string, object>>();
-            lock (cdpPending) cdpPending[id] = tcs;
-            Dictionary<string, object> obj = new Dictionary<string, object>();
-            obj["id"] = id;
-            obj["method"] = method;
-            if (parameters != null) obj["params"] = parameters;
-            string payload = json.Serialize(obj);
-            byte[] bytes = Encoding.UTF8.GetBytes(payload);
-            try
-            {
-                await cdpWs.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
-            }
-            catch (Exception ex)
-            {
-                lock (cdpPending) cdpPending.Remove(id);
-                return new Dictionary<string, object> { { "__error", ex.Message } };
-            }
-            Task completed = await Task.WhenAny(tcs.Task, Task.Delay(30000));
-            if (completed != (Task)tcs.Task) { lock (cdpPending) cdpPending.Remove(id); return null; }
-            return tcs.Task.Result;
-        }
-
-        /// <summary>
-        /// Runtime.evaluate with returnByValue and awaitPromise, so a script returning a promise
-        /// yields its resolved value. It reads result, then exceptionDetails or result.value from
-        /// the reply. Every failure becomes a JSON string with ok false, for example
-        /// {"ok":false,"error":"cdp-timeout"} when CdpSend returns null, matching the shape the
-        /// page scripts return.
-        /// </summary>
-        private async Task<object> CdpEvalValue(string expression)
-        {
-            Dictionary<string, object> p = new Dictionary<string, object>();
-            p["expression"] = expression;
-            p["returnByValue"] = true;
-            p["awaitPromise"] = true;
-            Dictionary<string, object> r = await CdpSend("Runtime.evaluate", p);
-            if (r == null || r.ContainsKey("__error")) return "{\"ok\":false,\"error\":\"cdp-" + (r != null && r.ContainsKey("__error") ? Sanitize(r["__error"]) : "timeout") + "\"}";
-            object result;
-            if (!r.TryGetValue("result", out result) || result == null) return "{\"ok\":false,\"error\":\"cdp-no-result\"}";
-            Dictionary<string, object> rr = result as Dictionary<string, object>;
-            if (rr == null) return "{\"ok\":false,\"error\":\"cdp-bad-result\"}";
-            object exDetails;
-            if (rr.TryGetValue("exceptionDetails", out exDetails) && exDetails != null)
-                return "{\"ok\":false,\"error\":\"cdp-exception\"}";
-            object inner;
-            if (!rr.TryGetValue("result", out inner) || inner == null) return "{\"ok\":false,\"error\":\"cdp-no-value\"}";
-            Dictionary<string, object> iv = inner as Dictionary<string, object>;
-            if (iv == null) return "{\"ok\":false,\"error\":\"cdp-no-value\"}";
-            object val;
-            if (!iv.TryGetValue("value", out val)) return "{\"ok\":false,\"error\":\"cdp-no-value\"}";
-            return val;
-        }
-
-        /// <summary>
-        /// Strings pass through unchanged; any other value is serialized, so 3 becomes "3" and null
-        /// becomes "null".
-        /// </summary>
-        private async Task<string> CdpEvalString(string expression)
-        {
-            object v = await CdpEvalValue(expression);
-            if (v is string) return (string)v;
-            return json.Serialize(v);
-        }
-
-        /// <summary>
-        /// Runs the whole external-browser sequence, returning false at the first failing stage so
-        /// OnFormLoad can fall back to the local app. On success it injects siteScript once and
-        /// starts RunSitePoll on a thread-pool thread.
-        /// </summary>
-        private async Task<bool> OpenSiteInChrome(string url)
-        {
-            if (!await EnsureChromeAsync()) return false;
-            Dictionary<string, object> target = await FindOrCreateTarget(url);
-            if (target == null) return false;
-            if (!await CdpConnect(target)) return false;
-            if (!string.IsNullOrEmpty(siteScript)) await CdpEvalString(siteScript);
-            ThreadPool.QueueUserWorkItem(delegate { RunSitePoll(); });
-            return true;
-        }
     }
 }
