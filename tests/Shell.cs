@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
 
 namespace Galrivio.Tests
 {
@@ -12,13 +15,18 @@ namespace Galrivio.Tests
         public readonly ShellForm Form;
         public readonly string StateDir;
 
-        public Shell(string shot = null, string route = null, string size = null)
+        public Shell(string shot = null, string route = null, string size = null, bool devtools = false, string page = null)
         {
             // Mono resolves LocalApplicationData from XDG_DATA_HOME.
             string root = Path.Combine(Path.GetTempPath(), "galrivio-test-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
             StateDir = Path.Combine(root, "Galrivio");
-            Form = new ShellForm(shot, route, size, false, false, null, false, false);
+            if (page != null)
+            {
+                Directory.CreateDirectory(Path.Combine(StateDir, "app"));
+                File.WriteAllText(Path.Combine(StateDir, "app", "index.html"), page);
+            }
+            Form = new ShellForm(shot, route, size, devtools, false, null, false, false);
         }
 
         /// <summary>A dashboard message through the shell's own message switch.</summary>
@@ -26,6 +34,32 @@ namespace Galrivio.Tests
         {
             MethodInfo handle = typeof(ShellForm).GetMethod("HandleAsync", BindingFlags.Instance | BindingFlags.NonPublic);
             return ((Task<Dictionary<string, object>>)handle.Invoke(Form, new object[] { msg })).GetAwaiter().GetResult();
+        }
+
+        public T Field<T>(string name)
+        {
+            return (T)typeof(ShellForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form);
+        }
+
+        /// <summary>Runs the UI message loop until the condition holds or the time is up.</summary>
+        public bool PumpUntil(Func<bool> done, int seconds = 40)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < end)
+            {
+                Application.DoEvents();
+                if (done()) return true;
+                Thread.Sleep(20);
+            }
+            return false;
+        }
+
+        /// <summary>A script's JSON value in the dashboard view, with the message loop running.</summary>
+        public string Eval(string script)
+        {
+            Task<string> t = Field<WebView2>("webView").CoreWebView2.ExecuteScriptAsync(script);
+            PumpUntil(() => t.IsCompleted, 10);
+            return t.Result;
         }
 
         public void Dispose() { Form.Dispose(); }

@@ -44,11 +44,13 @@ namespace Microsoft.Web.WebView2.Core
                 started.ErrorDataReceived += delegate { };
                 started.BeginOutputReadLine();
                 started.BeginErrorReadLine();
-                AppDomain.CurrentDomain.ProcessExit += delegate
+                EventHandler stop = delegate
                 {
                     try { if (!started.HasExited) started.Kill(); started.WaitForExit(3000); } catch { }
                     try { Directory.Delete(profile, true); } catch { }
                 };
+                AppDomain.CurrentDomain.ProcessExit += stop;
+                AppDomain.CurrentDomain.DomainUnload += stop;
                 // chromium writes the port it picked to DevToolsActivePort in the profile folder.
                 string portFile = Path.Combine(profile, "DevToolsActivePort");
                 for (int i = 0; i < 300 && port == 0; i++)
