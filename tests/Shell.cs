@@ -15,7 +15,7 @@ namespace Galrivio.Tests
         public readonly ShellForm Form;
         public readonly string StateDir;
 
-        public Shell(string shot = null, string route = null, string size = null, bool devtools = false, string page = null)
+        public Shell(string shot = null, string route = null, string size = null, bool devtools = false, string page = null, bool app = false)
         {
             // Mono resolves LocalApplicationData from XDG_DATA_HOME.
             string root = Path.Combine(Path.GetTempPath(), "galrivio-test-" + Guid.NewGuid().ToString("N"));
@@ -26,6 +26,13 @@ namespace Galrivio.Tests
                 Directory.CreateDirectory(Path.Combine(StateDir, "app"));
                 File.WriteAllText(Path.Combine(StateDir, "app", "index.html"), page);
             }
+            // The real dashboard, extracted from the program's resources as Boot does at start.
+            if (app)
+                typeof(ShellForm).Assembly.GetType("Galrivio.Boot").GetMethod("ExtractEmbeddedApp", BindingFlags.Static | BindingFlags.NonPublic)
+                    .Invoke(null, new object[] { typeof(ShellForm).Assembly, Path.Combine(StateDir, "app") });
+            // A fresh UI context for each form, as the program has in its one run; one left by an
+            // earlier Application.Run in this process no longer delivers posts.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             Form = new ShellForm(shot, route, size, devtools, false, null, false, false);
         }
 
@@ -57,8 +64,18 @@ namespace Galrivio.Tests
         /// <summary>A script's JSON value in the dashboard view, with the message loop running.</summary>
         public string Eval(string script)
         {
-            Task<string> t = Field<WebView2>("webView").CoreWebView2.ExecuteScriptAsync(script);
+            var core = Field<WebView2>("webView").CoreWebView2;
+            if (core == null) return "null";
+            Task<string> t = core.ExecuteScriptAsync(script);
             PumpUntil(() => t.IsCompleted, 10);
+            return t.Result;
+        }
+
+        /// <summary>A private method's task result, with the message loop running.</summary>
+        public T Call<T>(string name, params object[] args)
+        {
+            Task<T> t = (Task<T>)typeof(ShellForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Form, args);
+            PumpUntil(() => t.IsCompleted, 60);
             return t.Result;
         }
 
