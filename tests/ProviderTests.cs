@@ -62,5 +62,21 @@ namespace Galrivio.Tests
                 Assert.StartsWith("HTTP 401: ", (string)Ask(shell, patch, "AI_TEST")["error"]);
             }
         }
+    
+
+        [Fact]
+        public void WithoutAProviderChatIsAnsweredByTheChatSiteInTheOffscreenView()
+        {
+            using (Shell shell = new Shell())
+            {
+                shell.Form.Show();
+                Assert.True(shell.PumpUntil(() => shell.Field<object>("duckCore") != null));
+                var chat = Msg("AI_CHAT", "messages", new object[] { new Dictionary<string, object> { { "role", "user" }, { "content", "What is 6 * 7?" } } });
+                Dictionary<string, object> reply = shell.Call<Dictionary<string, object>>("HandleAsync", chat);
+                Assert.Equal("42", reply["text"]);
+                Assert.Equal("PONG", shell.Call<Dictionary<string, object>>("HandleAsync", Msg("AI_TEST", "x", 0))["text"]);
+                shell.Form.Close();
+            }
+        }
     }
 }

@@ -223,6 +223,9 @@ namespace Microsoft.Web.WebView2.Core
             await Page.Call("Runtime.addBinding", new Dictionary<string, object> { { "name", "__wv2Post" } });
             await Page.Call("Runtime.addBinding", new Dictionary<string, object> { { "name", "__wv2Open" } });
             await AddScriptToExecuteOnDocumentCreated(Bridge);
+            // The chat site that the offscreen duck view opens is the stand-in in stubs/ChatSite,
+            // copied next to the exe by the Mono build.
+            SetVirtualHostNameToFolderMapping("duck.ai", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "chatsite"), CoreWebView2HostResourceAccessKind.Allow);
             Resize(width, height);
             var painter = Task.Run(PaintLoop);
         }
@@ -308,7 +311,7 @@ namespace Microsoft.Web.WebView2.Core
             var uri = new Uri(url);
             string folder, file = null;
             if (hostFolders.TryGetValue(uri.Host, out folder))
-                file = Path.Combine(folder, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/'));
+                file = Path.Combine(folder, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/'), uri.AbsolutePath.EndsWith("/") ? "index.html" : "");
             if (file == null || !File.Exists(file))
             {
                 Page.Fire("Fetch.fulfillRequest", new Dictionary<string, object> { { "requestId", requestId }, { "responseCode", 404 } });
