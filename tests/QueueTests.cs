@@ -26,5 +26,31 @@ namespace Galrivio.Tests
                 shell.Form.Close();
             }
         }
+    
+
+        private static Dictionary<string, object> Query(Dictionary<string, object> settings, string question)
+        {
+            var query = new Dictionary<string, object> { { "status", "pending" }, { "url", "site" },
+                { "messages", new object[] { new Dictionary<string, object> { { "role", "user" }, { "content", question } } } } };
+            var state = new Dictionary<string, object> { { "version", 2 }, { "settings", settings }, { "query", query } };
+            return new Dictionary<string, object> { { "type", "SET_STATE" }, { "state", state } };
+        }
+
+        [Fact]
+        public void AQueryPlacedInTheStateIsAnsweredByItsRouteOrRefusedWithoutAKey()
+        {
+            using (Site site = new Site("<title>Quiz</title><p>What is 2 + 3?</p>"))
+            using (Shell shell = new Shell(app: true))
+            {
+                shell.Form.Show();
+                Assert.True(shell.PumpUntil(() => shell.Eval("typeof galrivio") == "\"object\""));
+                shell.Call<Dictionary<string, object>>("HandleAsync", new Dictionary<string, object> { { "type", "OPEN_SITE" }, { "url", site.Url } });
+                shell.Call<Dictionary<string, object>>("HandleAsync", Query(new Dictionary<string, object> { { "routing", "role: groq" } }, "What is 3 + 4?"));
+                Assert.True(shell.PumpUntil(() => shell.Eval("document.getElementById('log').textContent").Contains("GP_ERROR: Set your groq API key")));
+                shell.Call<Dictionary<string, object>>("HandleAsync", Query(new Dictionary<string, object>(), "What is 3 + 4?"));
+                Assert.True(shell.PumpUntil(() => shell.Eval("document.getElementById('log').textContent").Contains("GP_RESULT: {\\\"ok\\\":true,\\\"text\\\":\\\"7\\\"")));
+                shell.Form.Close();
+            }
+        }
     }
 }
