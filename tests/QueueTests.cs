@@ -52,5 +52,34 @@ namespace Galrivio.Tests
                 shell.Form.Close();
             }
         }
+    
+
+        [Fact]
+        public void TheDashboardsQueueCommandsPauseBetweenSitesAndStartTheRest()
+        {
+            using (Site first = new Site("<title>One</title><p>What is 1 + 1?</p>"))
+            using (Site second = new Site("<title>Two</title><p>What is 2 + 2?</p>"))
+            using (Shell shell = new Shell(app: true))
+            {
+                var queue = new object[] {
+                    new Dictionary<string, object> { { "id", "q1" }, { "url", first.Url }, { "status", "ready" } },
+                    new Dictionary<string, object> { { "id", "q2" }, { "url", second.Url }, { "status", "ready" } } };
+                shell.Call<Dictionary<string, object>>("HandleAsync", new Dictionary<string, object> { { "type", "SET_STATE" },
+                    { "state", new Dictionary<string, object> { { "version", 2 }, { "queue", queue } } } });
+                shell.Form.Show();
+                Assert.True(shell.PumpUntil(() => shell.Eval("typeof galrivio") == "\"object\""));
+                string stateFile = Path.Combine(shell.StateDir, "state.json");
+                shell.Eval("chrome.webview.postMessage({__queue:'start'})");
+                Assert.True(shell.PumpUntil(() => File.ReadAllText(stateFile).Contains("\"id\":\"q1\",\"url\":\"" + first.Url + "\",\"status\":\"answering\"")));
+                shell.Eval("chrome.webview.postMessage({__queue:'pause'})");
+                Assert.True(shell.PumpUntil(() => File.ReadAllText(stateFile).Contains("\"running\":false"), 120));
+                Assert.Contains("\"total\":2,\"done\":1", File.ReadAllText(stateFile));
+                Assert.Contains("\"id\":\"q2\",\"url\":\"" + second.Url + "\",\"status\":\"ready\"", File.ReadAllText(stateFile));
+                shell.Eval("chrome.webview.postMessage({__queue:'start'})");
+                Assert.True(shell.PumpUntil(() => File.ReadAllText(stateFile).Contains("\"total\":1,\"done\":1"), 120));
+                Assert.Contains("\"id\":\"q2\",\"url\":\"" + second.Url + "\",\"status\":\"done\"", File.ReadAllText(stateFile));
+                shell.Form.Close();
+            }
+        }
     }
 }
