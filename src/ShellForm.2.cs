@@ -65,6 +65,7 @@ namespace Galrivio
                                 // ok is logged as true only when the ack exists and its ok value
                                 // converts to true.
                                 LogMsg("shot_ack ok=" + (ak != null && ak.ContainsKey("ok") && Convert.ToBoolean(ak["ok"])));
+                                await PostSiteEvent(new Dictionary<string, object> { { "type", "GP_RESULT" }, { "url", Str(q, "url", "") }, { "result", ak } }).ConfigureAwait(false);
                             }
                             else if (Str(q, "source", "") == "aux")
                             {
@@ -72,7 +73,8 @@ namespace Galrivio
                                 Dictionary<string, object> aux = settings != null && settings.ContainsKey("aux") ? settings["aux"] as Dictionary<string, object> : null;
                                 // Aux queries bypass routing and pass settings.aux straight
                                 // through as the provider values; a missing aux block passes null.
-                                await CallProvider(aux, q.ContainsKey("messages") ? q["messages"] : null).ConfigureAwait(false);
+                                Dictionary<string, object> auxRes = await CallProvider(aux, q.ContainsKey("messages") ? q["messages"] : null).ConfigureAwait(false);
+                                await PostSiteEvent(new Dictionary<string, object> { { "type", "GP_RESULT" }, { "url", Str(q, "url", "") }, { "result", auxRes } }).ConfigureAwait(false);
                             }
                             else
                             {
@@ -95,6 +97,7 @@ namespace Galrivio
                                     Dictionary<string, object> dres = await DdgChat(settings, q.ContainsKey("messages") ? q["messages"] : null).ConfigureAwait(false);
                                     if (dres.ContainsKey("ok") && !Convert.ToBoolean(dres["ok"]))
                                         LogMsg("duck reply failed: " + (dres.ContainsKey("error") ? Convert.ToString(dres["error"]) : ""));
+                                    await PostSiteEvent(new Dictionary<string, object> { { "type", "GP_RESULT" }, { "url", Str(q, "url", "") }, { "result", dres } }).ConfigureAwait(false);
                                 }
                                 else if (routing.StartsWith("role: "))
                                 {
@@ -111,6 +114,7 @@ namespace Galrivio
                                     vals["base"] = prov != null && prov.ContainsKey("base") ? prov["base"] : DefaultBase(pid);
                                     vals["model"] = prov != null && prov.ContainsKey("model") ? prov["model"] : DefaultModel(pid);
                                     vals["key"] = prov != null && prov.ContainsKey("key") ? prov["key"] : "";
+                                    vals["apiKey"] = vals["key"];
                                     // Only "ollama" may run without a key. Any other provider with
                                     // a blank key gets a GP_ERROR in the page instead of an AiChat
                                     // call.
@@ -125,6 +129,7 @@ namespace Galrivio
                                     {
                                         Dictionary<string, object> res = await CallProvider(vals, q.ContainsKey("messages") ? q["messages"] : null).ConfigureAwait(false);
                                         LogMsg("ai answer sent ok=" + (res != null && res.ContainsKey("ok") && Convert.ToBoolean(res["ok"])));
+                                        await PostSiteEvent(new Dictionary<string, object> { { "type", "GP_RESULT" }, { "url", Str(q, "url", "") }, { "result", res } }).ConfigureAwait(false);
                                     }
                                 }
                                 else
