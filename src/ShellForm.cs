@@ -248,7 +248,10 @@ namespace Galrivio
             // A location of exactly (0,0) is treated as unset, so the CenterScreen placement
             // applies.
             if (string.IsNullOrEmpty(shotPath) && bounds.Location != Point.Empty)
+            {
+                StartPosition = FormStartPosition.Manual;
                 Location = bounds.Location;
+            }
 
             // The label is added after the WebView2 and brought to front, so it covers the
             // still-hidden view until OnNavigationCompleted swaps them.
