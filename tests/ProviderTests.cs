@@ -14,7 +14,7 @@ namespace Galrivio.Tests
         }
 
         // The provider stand-in on a free port of this machine; the settings point the shell at it.
-        private static string StartProvider()
+        internal static string StartProvider()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

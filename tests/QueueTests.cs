@@ -49,6 +49,11 @@ namespace Galrivio.Tests
                 Assert.True(shell.PumpUntil(() => shell.Eval("document.getElementById('log').textContent").Contains("GP_ERROR: Set your groq API key")));
                 shell.Call<Dictionary<string, object>>("HandleAsync", Query(new Dictionary<string, object>(), "What is 3 + 4?"));
                 Assert.True(shell.PumpUntil(() => shell.Eval("document.getElementById('log').textContent").Contains("GP_RESULT: {\\\"ok\\\":true,\\\"text\\\":\\\"7\\\"")));
+                // A role: <provider> query goes to the provider with that entry's base, model and key.
+                var openai = new Dictionary<string, object> { { "base", ProviderTests.StartProvider() }, { "model", "m2" }, { "key", "sk-x1" } };
+                shell.Call<Dictionary<string, object>>("HandleAsync", Query(new Dictionary<string, object> { { "routing", "role: openai" },
+                    { "providers", new Dictionary<string, object> { { "openai", openai } } } }, "What is 20 + 5?"));
+                Assert.True(shell.PumpUntil(() => shell.Eval("document.getElementById('log').textContent").Contains("GP_RESULT: {\\\"ok\\\":true,\\\"text\\\":\\\"25\\\",\\\"model\\\":\\\"m2\\\"")));
                 shell.Form.Close();
             }
         }

@@ -18,6 +18,10 @@ namespace Galrivio.Tests
                 using (ShellForm next = new ShellForm(null, null, null, false, false, null, false, false))
                 {
                     Assert.Equal(new Rectangle(120, 90, 1200, 800), next.Bounds);
+                    // The saved location still holds once the window is shown.
+                    next.Show();
+                    Application.DoEvents();
+                    Assert.Equal(new Point(120, 90), next.Location);
                 }
                 // A size argument wins over the saved size, and a saved size below the minimum is raised.
                 using (ShellForm sized = new ShellForm(null, null, "1300X900", false, false, null, false, false))
