@@ -30,7 +30,7 @@ namespace Galrivio {
       string host = "";
       // A relative or malformed url leaves host empty, which turns off the host rule below.
       try { host = new Uri(url).Host; } catch { }
-      Dictionary<string, object> match = null;
+      Dictionary<string, object> match = null, anyPage = null;
       if (targets != null) {
         foreach (object o in targets) {
           Dictionary<string, object> t = o as Dictionary<string, object>;
@@ -41,9 +41,11 @@ namespace Galrivio {
           // An exact case-insensitive url match returns at once, ahead of any earlier candidate.
           if (string.Equals(tu, url, StringComparison.OrdinalIgnoreCase)) { return t; }
           if (match == null && !string.IsNullOrEmpty(host) && tu.IndexOf(host, StringComparison.OrdinalIgnoreCase) != -1) { match = t; }
-          if (match == null && tu.StartsWith("http", StringComparison.OrdinalIgnoreCase)) { match = t; }
+          if (anyPage == null && tu.StartsWith("http", StringComparison.OrdinalIgnoreCase)) { anyPage = t; }
         }
       }
+      // Any other http page serves only when no page is on the requested host.
+      if (match == null) { match = anyPage; }
       // The PUT below runs only when no page target qualifies.
       if (match != null) { return match; }
       // fallback: PUT /json/new?<url>

@@ -79,6 +79,8 @@ namespace Galrivio {
                         foreach (object mo in msgs) {
                             var m = mo as Dictionary<string, object>;
                             if (m == null) continue;
+                            // A failing entry is logged and skipped, so polling goes on.
+                            try {
                             // Entries carrying replyTo answer an earlier AskSite call rather than
                             // asking for work.
                             if (m.ContainsKey("replyTo")) {
@@ -121,10 +123,13 @@ namespace Galrivio {
                             }
                             // Other requests are awaited inline, so the next entry waits until
                             // this one is dispatched and answered.
-                            Dictionary<string, object> res = await HandleAsync(msg);
+                            Dictionary<string, object> res;
+                            try { res = await HandleAsync(msg); }
+                            catch (Exception ex) { res = Error(ex.Message); }
                             LogMsg("SiteMsg -> ok=" + (res != null && res.ContainsKey("ok") ? Convert.ToString(res["ok"]) : "?")
                                 + " err=" + (res != null ? Str(res, "error", "") : ""));
                             await CdpEvalValue(HostMsgExpr(new Dictionary<string, object>{{"id", id},{"res", res}}));
+                            } catch (Exception ex) { LogMsg("SiteMsg failed: " + ex.Message); }
                         }
                     }
                 }
