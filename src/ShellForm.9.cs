@@ -186,16 +186,18 @@ namespace Galrivio
             if (queueRunning) return;
             queueRunning = true;
             queuePaused = false;
+            // Kept outside the try, so a run that fails is still recorded as stopped.
+            Dictionary<string, object> data = null, flow = null, current = null;
             try
             {
-                var data = ReadState();
+                data = ReadState();
                 if (data == null) return;
                 var rawQueue = data.ContainsKey("queue") ? data["queue"] as System.Collections.ArrayList : null;
                 if (rawQueue == null || rawQueue.Count == 0) return;
                 var queue = rawQueue.OfType<Dictionary<string, object>>()
                     .Where(q => !string.Equals(Str(q, "status", ""), "done", StringComparison.OrdinalIgnoreCase)).ToList();
                 if (queue.Count == 0) return;
-                var flow = new Dictionary<string, object>
+                flow = new Dictionary<string, object>
                 {
                     { "running", true },
                     { "startedAt", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() },
@@ -210,6 +212,7 @@ namespace Galrivio
                     var site = Str(q, "url", "");
                     if (string.IsNullOrWhiteSpace(site)) continue;
                     q["status"] = "answering";
+                    current = q;
                     WriteState(data);
                     await OpenSiteInChrome(site);
                     var bag = new Dictionary<string, object>();
@@ -230,6 +233,7 @@ namespace Galrivio
             catch (Exception ex)
             {
                 LogMsg("RunQueue failed: " + ex.Message);
+                if (flow != null) { flow["running"] = false; if (current != null && Str(current, "status", "") == "answering") current["status"] = "error"; WriteState(data); }
             }
             finally
             {
