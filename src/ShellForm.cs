@@ -247,7 +247,8 @@ namespace Galrivio
             Size = bounds.Size;
             // A location of exactly (0,0) is treated as unset, so the CenterScreen placement
             // applies.
-            if (string.IsNullOrEmpty(shotPath) && bounds.Location != Point.Empty)
+            // Screenshot mode always sets its (40,40).
+            if (!string.IsNullOrEmpty(shotPath) || bounds.Location != Point.Empty)
             {
                 StartPosition = FormStartPosition.Manual;
                 Location = bounds.Location;
