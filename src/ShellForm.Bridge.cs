@@ -176,7 +176,7 @@ namespace Galrivio
             for (int attempt = 0; attempt < 80; attempt++)
             {
                 CoreWebView2 core = webView.CoreWebView2;
-                if ((object)core != null)
+                if (core != null)
                 {
                     try {
                     // With the receiver marked installed, the message is delivered and the result
@@ -214,7 +214,7 @@ namespace Galrivio
             for (int waited = 0; waited < timeoutMs + 4000; waited += step)
             {
                 CoreWebView2 core = webView.CoreWebView2;
-                if ((object)core != null)
+                if (core != null)
                 {
                     // bind outputs to the legacy receiver; mirror bind only if it exists
                     // (`|| true` keeps the old path so assigning window.__GP_HOST_MSG__
@@ -313,7 +313,7 @@ namespace Galrivio
 
         private void Reply(int id, Dictionary<string, object> res)
         {
-            if ((object)webView.CoreWebView2 == null) return;
+            if (webView.CoreWebView2 == null) return;
             // A null result is sent as {ok:true}, so the page always receives a res object.
             Dictionary<string, object> envelope = new Dictionary<string, object> { { "__galrivio", 1 }, { "id", id }, { "res", res ?? new Dictionary<string, object> { { "ok", true } } } };
             try { webView.CoreWebView2.PostWebMessageAsJson(json.Serialize(envelope)); } catch { }

@@ -40,8 +40,7 @@ namespace Galrivio
             var t0 = Stopwatch.StartNew();
             try
             {
-                bool duckUp = await WaitUntilReady();
-                bool ready = duckUp;
+                bool ready = await WaitUntilReady();
                 LogMsg("DuckReady=" + ready + " after " + t0.ElapsedMilliseconds + "ms");
                 if (!ready) return Error("Duck.ai did not load in the helper pane");
                 string ddgScript = "(async function(prompt){"
@@ -108,11 +107,10 @@ namespace Galrivio
             LogMsg("ScreenshotAsk captured " + png.Length + " bytes provider=" + provider);
             if (provider == "duck" || provider == "")
             {
-                var pageText = await CdpEvalString("(function(){try{var f=document.querySelector(\"input[type='text'],input:not([type]),input[type='number'],textarea,[contenteditable='true'],input[type='radio']\");"
+                string pageTextStr = await CdpEvalString("(function(){try{var f=document.querySelector(\"input[type='text'],input:not([type]),input[type='number'],textarea,[contenteditable='true'],input[type='radio']\");"
                     + "function vis(e){var r=e.getBoundingClientRect();return r.width>0&&r.height>0&&getComputedStyle(e).visibility!=='hidden';}"
                     + "if(f){var anc=f.parentElement;while(anc){var t=(anc.innerText||'').replace(/\\s+/g,' ').trim();if(t.length>=500&&t.length<=6000)return t;anc=anc.parentElement;}}"
                     + "var b=(document.body?document.body.innerText:'').replace(/\\s+/g,' ');var q=b.indexOf('?');return q===-1?b:b.slice(Math.max(0,q-1800),q+1800);}catch(e){return '';}})()");
-                string pageTextStr = pageText;
                 if (string.IsNullOrWhiteSpace(pageTextStr)) return Error("no page text to ask with");
                 if (pageTextStr.Length > 6000) pageTextStr = pageTextStr.Substring(0, 6000);
                 var msgs = new object[]

@@ -269,13 +269,12 @@ namespace Galrivio
                     newItem.Add("status", "ready");
                     newItem.Add("questions", 0);
                     newItem.Add("createdAt", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-                    Dictionary<string, object> item = newItem;
                     // New items go to index 0, so the queue is kept newest first.
-                    queue.Insert(0, item);
+                    queue.Insert(0, newItem);
                     WriteState(loadedState);
                     Dictionary<string, object> queueResult = new Dictionary<string, object>();
                     queueResult.Add("ok", true);
-                    queueResult.Add("item", item);
+                    queueResult.Add("item", newItem);
                     queueResult.Add("state", loadedState);
                     return queueResult;
                 }

@@ -36,7 +36,7 @@ internal sealed partial class ShellForm : Form {
    await CdpSend("Page.enable", null);
    await CdpSend("Runtime.enable", null);
    Dictionary<string, object> scriptArgs = new Dictionary<string, object>();
-   scriptArgs.Add("source", (object)siteScript);
+   scriptArgs.Add("source", siteScript);
    // Registration only covers documents created afterwards, which is why the script is also
    // evaluated directly once loading is done.
    await CdpSend("Page.addScriptToExecuteOnDocumentCreated", scriptArgs);
@@ -44,7 +44,7 @@ internal sealed partial class ShellForm : Form {
    if (!string.Equals(currentUrl, url, StringComparison.OrdinalIgnoreCase)) {
     cdpLoadWaiter = new TaskCompletionSource<bool>();
     Dictionary<string, object> navigateArgs = new Dictionary<string, object>();
-    navigateArgs.Add("url", (object)url);
+    navigateArgs.Add("url", url);
     await CdpSend("Page.navigate", navigateArgs);
     // No error is raised on timeout, so the steps after this run even on a page that is still
     // loading.
@@ -57,7 +57,7 @@ internal sealed partial class ShellForm : Form {
    ThreadPool.QueueUserWorkItem(delegate { CdpPollLoop(); });
    await Task.Delay(1100);
    Dictionary<string, object> askArgs = new Dictionary<string, object>();
-   askArgs.Add("type", (object)"GP_OPEN");
+   askArgs.Add("type", "GP_OPEN");
    Dictionary<string, object> siteReply = await AskSite(askArgs, 15000);
    // A null reply, a missing "ok" key or an "ok" of false all count as the panel not being opened.
    bool panelOpened = siteReply != null && siteReply.ContainsKey("ok") && Convert.ToBoolean(siteReply["ok"], CultureInfo.InvariantCulture);
@@ -86,8 +86,8 @@ internal sealed partial class ShellForm : Form {
    form.LogMsg("SiteMsg -> ok=" + (reply != null && reply.ContainsKey("ok") ? Convert.ToString(reply["ok"]) : "?") + " err=" + (reply != null ? Str(reply, "error", "") : ""));
    Dictionary<string, object> payload = new Dictionary<string, object>();
    // The page uses this id to match the reply to its original message.
-   payload.Add("id", (object)capturedId);
-   payload.Add("res", (object)reply);
+   payload.Add("id", capturedId);
+   payload.Add("res", reply);
    await form.CdpEvalValue(form.HostMsgExpr(payload));
   }
  }

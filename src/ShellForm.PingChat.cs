@@ -16,8 +16,8 @@ namespace Galrivio
         private async Task<Dictionary<string, object>> PingChat()
         {
             Dictionary<string, object> settings = SettingsSnapshot();
-            string provider = ShellForm.Str(settings, "provider", "duck");
-            string model = ShellForm.Str(settings, "model", "");
+            string provider = Str(settings, "provider", "duck");
+            string model = Str(settings, "model", "");
             // A blank provider counts as the default, so it never reaches the key check.
             if (provider == "duck" || provider == "")
             {
@@ -31,14 +31,14 @@ namespace Galrivio
                 });
             }
 
-            string baseUrl = ShellForm.Str(settings, "baseUrl", "");
+            string baseUrl = Str(settings, "baseUrl", "");
             // "baseUrl" wins; "base" is read only when it is blank, and the provider default only
             // when both are.
-            if (string.IsNullOrWhiteSpace(baseUrl)) baseUrl = ShellForm.Str(settings, "base", "");
-            string apiKey = ShellForm.Str(settings, "apiKey", "");
-            if (string.IsNullOrWhiteSpace(baseUrl)) baseUrl = ShellForm.DefaultBase(provider);
+            if (string.IsNullOrWhiteSpace(baseUrl)) baseUrl = Str(settings, "base", "");
+            string apiKey = Str(settings, "apiKey", "");
+            if (string.IsNullOrWhiteSpace(baseUrl)) baseUrl = DefaultBase(provider);
             if (string.IsNullOrWhiteSpace(apiKey)) return Error("Add an API key in Models first.");
-            if (string.IsNullOrWhiteSpace(model)) model = ShellForm.DefaultModel(provider);
+            if (string.IsNullOrWhiteSpace(model)) model = DefaultModel(provider);
 
             Uri endpoint;
             // Trimming slashes makes bases ending "/v1/" and "/v1" both give
@@ -58,7 +58,7 @@ namespace Galrivio
             });
             // Zero temperature and no streaming ask for one complete reply.
             payload.Add("temperature", 0);
-            payload.Add("max_tokens", HTTOP);
+            payload.Add("max_tokens", 12);
             payload.Add("stream", false);
 
             return await PostChat(endpoint, apiKey, payload, model);

@@ -110,7 +110,7 @@ namespace Galrivio {
                                 // iteration.
                                 int capturedId = id;
                                 var capturedMsg = msg;
-                                System.Threading.Tasks.Task.Run(async () => {
+                                Task.Run(async () => {
                                     Dictionary<string, object> cres;
                                     try { cres = await HandleAsync(capturedMsg); }
                                     catch (Exception ex) { cres = Error(ex.Message); }
@@ -153,7 +153,7 @@ namespace Galrivio {
             var done = await Task.WhenAny(tcs.Task, Task.Delay(timeoutMs));
             // Removed on both paths, so the entry never outlives this call.
             siteAsks.Remove(askId);
-            if (done == (Task)tcs.Task) {
+            if (done == tcs.Task) {
                 LogMsg("AskSite <- " + Str(msg, "type", "?") + " ok=" + (tcs.Task.Result.ContainsKey("ok") ? Convert.ToString(tcs.Task.Result["ok"]) : "?"));
                 return tcs.Task.Result;
             }
