@@ -116,7 +116,7 @@ namespace Galrivio
                                     vals["key"] = prov != null && prov.ContainsKey("key") ? prov["key"] : "";
                                     vals["apiKey"] = vals["key"];
                                     // Only "ollama" may run without a key. Any other provider with
-                                    // a blank key gets a GP_ERROR in the page instead of an AiChat
+                                    // a blank key gets a GP_ERROR in the page instead of a CallProvider
                                     // call.
                                     if (Str(vals, "provider", "") != "ollama" && string.IsNullOrWhiteSpace(Str(vals, "key", "")))
                                     {
@@ -252,7 +252,7 @@ namespace Galrivio
         }
 
         /// <summary>Image format CdpScreenshot asks for; vision requests send it as PNG.</summary>
-        private string gScreenshotFormat = "png";
+        private string screenshotFormat = "png";
 
         /// <summary>A DevTools command whose parameters are given as JSON text.</summary>
         private Dictionary<string, object> Cmd(string method, string paramsJson)
@@ -280,7 +280,7 @@ namespace Galrivio
         private async Task<byte[]> CdpScreenshot()
         {
             // Any format setting other than "jpeg" gives png.
-            string fmt = gScreenshotFormat == "jpeg" ? "jpeg" : "png";
+            string fmt = screenshotFormat == "jpeg" ? "jpeg" : "png";
             object[] attempts = new object[] {
                 Cmd("Page.captureScreenshot", "{\"format\":\"" + fmt + "\",\"fromSurface\":true}"),
                 Cmd("Page.captureScreenshot", "{\"format\":\"" + fmt + "\"}")

@@ -22,10 +22,10 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace Galrivio {
   internal sealed partial class ShellForm : Form {
-    // ===== CDP WebSocket 通道 =====
+    // ===== CDP WebSocket channel =====
 
     async Task<Dictionary<string, object>> FindOrCreateTarget(string url) {
-      // 先 GET /json/list 找相同 URL 或包含相同 host 的 page，找不到再 PUT /json/new。
+      // GET /json/list first for a page with the same URL or host; only when none is found, PUT /json/new.
       List<object> targets = await CdpListTargets();
       string host = "";
       // A relative or malformed url leaves host empty, which turns off the host rule below.

@@ -75,12 +75,12 @@ namespace Galrivio
                 if (parsed == null) return Error("Duck.ai reply was unreadable");
                 bool ok = parsed.ContainsKey("ok") && Convert.ToBoolean(parsed["ok"], CultureInfo.InvariantCulture);
                 if (!ok) return Error(Str(parsed, "error", "Duck.ai failed"));
-                string text2 = Str(parsed, "text", "");
-                if (text2.Length == 0) return Error("Duck.ai returned an empty answer");
+                string text = Str(parsed, "text", "");
+                if (text.Length == 0) return Error("Duck.ai returned an empty answer");
                 return new Dictionary<string, object>
                 {
                     { "ok", true },
-                    { "text", text2 },
+                    { "text", text },
                     { "model", "duck.ai" },
                     { "provider", "duckduckgo" },
                     { "ms", t0.ElapsedMilliseconds }

@@ -156,9 +156,9 @@ namespace Galrivio
                 }
                 case "OPEN_SITE":
                 {
-                    string url2 = msg.ContainsKey("url") ? Convert.ToString(msg["url"]) : null;
+                    string url = msg.ContainsKey("url") ? Convert.ToString(msg["url"]) : null;
                     Uri uri;
-                    if (string.IsNullOrWhiteSpace(url2) || !Uri.TryCreate(url2, UriKind.Absolute, out uri) || (uri.Scheme != "http" && uri.Scheme != "https"))
+                    if (string.IsNullOrWhiteSpace(url) || !Uri.TryCreate(url, UriKind.Absolute, out uri) || (uri.Scheme != "http" && uri.Scheme != "https"))
                     {
                         return Error("bad url");
                     }
@@ -336,14 +336,14 @@ namespace Galrivio
                 case "AI_CHAT":
                 {
                     // Settings sent with the message take precedence over the stored snapshot.
-                    Dictionary<string, object> settings2 = msg.ContainsKey("settings") ? msg["settings"] as Dictionary<string, object> : null;
-                    if (settings2 == null)
+                    Dictionary<string, object> settings = msg.ContainsKey("settings") ? msg["settings"] as Dictionary<string, object> : null;
+                    if (settings == null)
                     {
-                        settings2 = SettingsSnapshot();
+                        settings = SettingsSnapshot();
                     }
-                    // Messages go to AiChat as the raw deserialized object, and may be null.
-                    object messages2 = msg.ContainsKey("messages") ? msg["messages"] : null;
-                    return await CallProvider(settings2, messages2);
+                    // Messages go to CallProvider as the raw deserialized object, and may be null.
+                    object messages = msg.ContainsKey("messages") ? msg["messages"] : null;
+                    return await CallProvider(settings, messages);
                 }
                 case "SCREENSHOT_ASK":
                     return await ScreenshotAsk();

@@ -3,7 +3,7 @@
  * show its panel. The steps are: connect to a tab, enable the Page and Runtime domains, register
  * the helper script, navigate and wait for load if needed, run the script in the current document,
  * record the URL and title, start polling, then ask the page to open. A nested handler passes a
- * captured page message to Dispatch and sends the reply back to the page under the same id.
+ * captured page message to HandleAsync and sends the reply back to the page under the same id.
  */
 using System;
 using System.Collections.Generic;

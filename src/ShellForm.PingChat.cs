@@ -1,6 +1,6 @@
 /*
  * Runs a one-message connectivity check from a settings snapshot. An empty or "duck" provider
- * passes the message to AiChat. Any other provider resolves base URL, key and model, then sends a
+ * passes the message to CallProvider. Any other provider resolves base URL, key and model, then sends a
  * chat-completions payload through PostChat. A missing key or malformed address returns an Error
  * result before any request.
  */

@@ -1,7 +1,7 @@
 /*
  * Relays JSON messages between the embedded page, the host's dispatcher and a separately driven
  * browser reached over CDP. Messages from the embedded page arrive through OnWebMessage, go to
- * Dispatch and are answered with Reply. CdpPollLoop drains the remote page's outbound queue about
+ * HandleAsync and are answered with Reply. CdpPollLoop drains the remote page's outbound queue about
  * every 450 ms, dispatching its requests and settling pending AskSite calls. The pending calls are
  * shared with AskSite through siteAsks, keyed by ids drawn from siteSeq.
  */
@@ -38,18 +38,18 @@ namespace Galrivio {
                 if (env == null || !env.ContainsKey("__galrivio")) return;
                 // -- .NET host glue for the native Glass window shell (titlebar/buttons) --
                 {
-                    string capC = env.ContainsKey("caption") ? Convert.ToString(env["caption"]) : null;
+                    string caption = env.ContainsKey("caption") ? Convert.ToString(env["caption"]) : null;
                     // Caption button messages return before id is read, so they need no id and get
                     // no reply.
-                    if (!string.IsNullOrEmpty(capC)) {
-                        HandleCaption(capC);   // glass close / min / max
+                    if (!string.IsNullOrEmpty(caption)) {
+                        HandleCaption(caption);   // glass close / min / max
                         return;
                     }
                 }
                 // A missing id throws here while id is still 0, so the catch block sends nothing.
                 id = Convert.ToInt32(env["id"], CultureInfo.InvariantCulture);
                 var msg = env.ContainsKey("msg") ? (env["msg"] as Dictionary<string, object>) : null;
-                // A missing or non-object msg reaches Dispatch as null.
+                // A missing or non-object msg reaches HandleAsync as null.
                 Dictionary<string, object> res = await HandleAsync(msg);
                 Reply(id, res);
             } catch (Exception ex) {
@@ -162,7 +162,7 @@ namespace Galrivio {
         }
 
         // Full-window viewport capture over CDP as PNG; null on failure.
-        private async Task<byte[]> CaptureViewportJpgAsync() {
+        private async Task<byte[]> CaptureViewportPngAsync() {
             // Returns null when the CDP reply is missing or has no data field, or when the data is
             // not valid base64.
             var r = await CdpSend("Page.captureScreenshot", new Dictionary<string, object>{{"format", "png"}});
